@@ -63,4 +63,4 @@ public sealed class Sales
 }
 
 public enum ActionKind { Primary, Plain, Danger }
-public enum NoticeKind { None, Fresh, Waiting }
+public enum NoticeKind { None, NewOrders, Backlog }

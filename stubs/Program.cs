@@ -90,7 +90,7 @@ public sealed class StubService
         }
     }
 
-    static double Now => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0;
+    static double Now => (DateTime.UtcNow - DateTime.UnixEpoch).TotalSeconds;
 
     static string NewId(string prefix) => prefix + Guid.NewGuid().ToString("N")[..10];
 

@@ -164,6 +164,7 @@ public class JobTests : IAsyncLifetime
         Assert.Equal(before.Completed.Count + 1, today.Completed.Count);
         Assert.Equal(before.Completed.Value + 385000, today.Completed.Value);
         Assert.Equal(today.Completed.Value, today.Days.Single().Value);
+        Assert.Equal((today.Completed.Count, today.Completed.Value / today.Completed.Count), (today.StatusTotals["completed"], today.Completed.Average));
         Assert.Contains(today.TopItems, t => t.Id == "m1" && t.Qty >= 2);
         var week = await api.GetSales(Kabab, SalesRange.ThisWeek(DateTimeOffset.UtcNow).From, to);
         Assert.True(week.Completed.Count >= today.Completed.Count);

@@ -332,10 +332,11 @@ public sealed class StubService
         var start = SalesRange.Parse(from)!.Value;
         var end = SalesRange.Parse(to)!.Value;
         var orders = place.Orders
-            .Where(o => DayOf(o) >= start && DayOf(o) <= end)
+            .Where(o => DayOf(o) is var day && day >= start && day <= end)
             .OrderByDescending(o => o.Created).ToList();
         var done = orders.Where(o => o.Status == "completed").ToList();
         long value = done.Sum(o => o.Total);
+        var byDay = done.ToLookup(DayOf);
         return new Sales
         {
             From = from,
@@ -343,10 +344,7 @@ public sealed class StubService
             Completed = new SalesCompleted { Count = done.Count, Value = value, Average = done.Count == 0 ? 0 : value / done.Count },
             StatusTotals = orders.GroupBy(o => o.Status).ToDictionary(g => g.Key, g => g.Count()),
             Days = Enumerable.Range(0, end.DayNumber - start.DayNumber + 1).Select(start.AddDays).Select(day =>
-            {
-                var those = done.Where(o => DayOf(o) == day).ToList();
-                return new SalesDay { Date = SalesRange.Format(day), Count = those.Count, Value = those.Sum(o => o.Total) };
-            }).ToList(),
+                new SalesDay { Date = SalesRange.Format(day), Count = byDay[day].Count(), Value = byDay[day].Sum(o => o.Total) }).ToList(),
             TopItems = done.SelectMany(o => o.Items).GroupBy(i => i.Id)
                 .Select(g => new SalesTopItem { Id = g.Key, Name = g.First().Name, Qty = g.Sum(i => i.Qty), Value = g.Sum(i => i.Qty * i.Price) })
                 .OrderByDescending(t => t.Qty).Take(10).ToList(),
